@@ -35,8 +35,8 @@ namespace PrilaRen.Drivers.Logic
             Result = new Result();
             this.args = args;
             // Captured once so GetArgsAsBytes embeds the same file for every request in a run,
-            // including the auth request.
-            xmlFileLoc = args.FileName;
+            // including the auth request. Null arguments are left for Run to reject.
+            xmlFileLoc = args?.FileName;
         }
 
         public Result Result
@@ -235,9 +235,8 @@ namespace PrilaRen.Drivers.Logic
 
             CheckAuth();
 
-            // The query text is appended unencoded, so characters reserved in URLs reach the
-            // server as they are.
-            var url = server + "exchange/getsubjekt?query=" + args.Query;
+            // The query text is encoded, so characters reserved in URLs reach the server intact.
+            var url = server + "exchange/getsubjekt?query=" + Uri.EscapeDataString(args.Query);
 
             Result = HttpRequester.SendRequest(url, GetArgsAsBytes(), ResultType.data, GetOutputFileName(ResultType.data), "POST", "application/x-www-form-urlencoded", true);
         }
@@ -489,6 +488,9 @@ namespace PrilaRen.Drivers.Logic
             var tempDir = Path.Combine(args.OutputDir, "_tempDir\\");
             var transformDir = Path.Combine(args.OutputDir, "transformed\\");
 
+            // Split files of an earlier run go first, so only this run's invoices are converted.
+            if (Directory.Exists(tempDir))
+                Directory.Delete(tempDir, true);
             Directory.CreateDirectory(tempDir);//svi xml direktorij
             Directory.CreateDirectory(transformDir);//svi transformed direktorij
 
@@ -496,9 +498,10 @@ namespace PrilaRen.Drivers.Logic
             {
                 XmlReader r = XmlReader.Create(fs);
                 int i = 1;
-                // ReadOuterXml already advances past the element, so the loop must not call Read
-                // again before testing the next node.
-                while (r.Read())
+                // ReadOuterXml already advances past the element, so the loop calls Read only for
+                // other nodes before testing the next one.
+                r.Read();
+                while (!r.EOF)
                 {
                     if (r.NodeType == XmlNodeType.Element && r.LocalName == "OutgoingInvoicesData")
                     {
@@ -509,12 +512,12 @@ namespace PrilaRen.Drivers.Logic
                         File.WriteAllText(str, xmlstr, new UTF8Encoding(false));
                         i++;
                     }
+                    else
+                        r.Read();
                 }
             }
 
             DirectoryInfo di = new DirectoryInfo(tempDir);
-            // Temp files from earlier runs stay in the folder and are converted again along with
-            // the new ones.
             foreach (var file in di.GetFiles())
             {
                 var str = file.FullName;
@@ -572,8 +575,8 @@ namespace PrilaRen.Drivers.Logic
         }
 
         /// <summary>
-        /// Verifies the first "ds:Signature" element by its prefixed tag name, so a signature under
-        /// another prefix is not found and a file without one fails in LoadXml.
+        /// Verifies the first Signature element of the XML-DSig namespace, whatever its prefix; a file
+        /// without one is not valid.
         /// </summary>
         public static bool VerifyXmlFile(string Name)
         {
@@ -594,7 +597,10 @@ namespace PrilaRen.Drivers.Logic
             SignedXml signedXml = new SignedXml(xmlDocument);
 
 
-            XmlNodeList nodeList = xmlDocument.GetElementsByTagName("ds:Signature");
+            XmlNodeList nodeList = xmlDocument.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+
+            if (nodeList.Count == 0)
+                return false;
 
             signedXml.LoadXml((XmlElement)nodeList[0]);
 
