@@ -94,7 +94,6 @@ def handle(path, query, entity):
     if caller is None:
         raise Failure(401, "Wrong user id, password or OIB")
     name, _, doc_id = path.partition("/")[2].partition("/")
-    mine = [d for d in DOCUMENTS if caller["Oib"] in (d["sender"], d["receiver"])]
     if name == "send":
         root = parse_invoice(entity.get("File"))
         receiver = root.findtext(CUSTOMER + "cbc:EndpointID", namespaces=NS)
@@ -126,7 +125,7 @@ def handle(path, query, entity):
         docs = [d for d in DOCUMENTS if d["receiver"] == caller["Oib"] and d["status"] != "Received"]
         return "application/xml", invoice_array(caller, docs)
     if name == "getstatus":
-        docs = [own_document(caller, doc_id)] if doc_id else [d for d in mine if in_range(entity, d)]
+        docs = [own_document(caller, doc_id)] if doc_id else [d for d in DOCUMENTS if caller["Oib"] in (d["sender"], d["receiver"]) and in_range(entity, d)]
         return "application/xml", statuses(docs)
     if name == "getsubjekt":
         text = query.get("query", [""])[0].lower()
