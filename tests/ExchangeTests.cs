@@ -85,9 +85,7 @@ namespace PrilaRen.Drivers.Tests
             Assert.Equal("ok", Driver.RunAs("beta", beta, "-method", "receive", "-container", "inbox", "-startdate", Range, "-enddate", Until, "-softwareid", "S1").Trim());
             Assert.All(ids, id => Assert.Contains("<ElectronicId>" + id + "</ElectronicId>", Read(beta, "invoicearray.xml")));
 
-            // The accounting program takes the converted files away; the next run converts only its own.
-            foreach (var file in Transformed())
-                File.Delete(Path.Combine(beta, "transformed\\", file));
+            // The next run leaves only its own invoice, split and converted.
             var next = Send();
             Assert.Equal("ok", Driver.RunAs("beta", beta, "-method", "receivenew", "-softwareid", "S1", "-xmlformat", "PrilaRenInvoice-reduced").Trim());
             Assert.Contains("<ElectronicId>" + next + "</ElectronicId>", Read(beta, "invoicearray.xml"));

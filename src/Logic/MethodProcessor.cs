@@ -488,9 +488,12 @@ namespace PrilaRen.Drivers.Logic
             var tempDir = Path.Combine(args.OutputDir, "_tempDir\\");
             var transformDir = Path.Combine(args.OutputDir, "transformed\\");
 
-            // Split files of an earlier run go first, so only this run's invoices are converted.
+            // Split and converted files of an earlier run go first, so only this run's invoices are
+            // converted and left in the transformed folder.
             if (Directory.Exists(tempDir))
                 Directory.Delete(tempDir, true);
+            if (Directory.Exists(transformDir))
+                Directory.Delete(transformDir, true);
             Directory.CreateDirectory(tempDir);//svi xml direktorij
             Directory.CreateDirectory(transformDir);//svi transformed direktorij
 
