@@ -173,7 +173,7 @@ namespace PrilaRen.Drivers
                 MessageBox.Show(ex.Message, "Moj-eRačun greška!", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
         }
 
-        private static void OutputError(string ex)
+        private static void OutputError(string message)
         {
             // Error response goes to response.xml only when the output folder exists; an old file
             // is deleted first so a stale success is never left behind.
@@ -190,7 +190,7 @@ namespace PrilaRen.Drivers
                 var resp = new Response()
                 {
                     Status = "error",
-                    Message = ex
+                    Message = message
                 };
 
                 try
