@@ -207,21 +207,21 @@ namespace PrilaRen.Drivers
 
         private static void LogEvent()
         {
-            string str = "";
+            string message = "";
 
             if (arguments != null)
             {
-                str = arguments.Serialize();
+                message = arguments.Serialize();
                 // Masks the password in the logged arguments; a null password would make Replace
                 // throw, which Main's handler prints to the console.
-                str = str.Replace(arguments.Pass, "xxxxxxxx");
+                message = message.Replace(arguments.Pass, "xxxxxxxx");
             }
             else
             {
-                str = "No arguments";
+                message = "No arguments";
             }
 
-            Log.Write(str, LogSeverity.Info);
+            Log.Write(message, LogSeverity.Info);
         }
     }
 }

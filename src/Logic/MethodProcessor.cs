@@ -508,11 +508,11 @@ namespace PrilaRen.Drivers.Logic
                 {
                     if (r.NodeType == XmlNodeType.Element && r.LocalName == "OutgoingInvoicesData")
                     {
-                        string str = Path.Combine(tempDir, i.ToString().PadLeft(6, '0') + ".xml");
-                        string xmlstr = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + r.ReadOuterXml();
+                        string tempFile = Path.Combine(tempDir, i.ToString().PadLeft(6, '0') + ".xml");
+                        string invoiceXml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + r.ReadOuterXml();
                         // Written without a byte-order mark so the declared utf-8 header is the
                         // first thing in the file.
-                        File.WriteAllText(str, xmlstr, new UTF8Encoding(false));
+                        File.WriteAllText(tempFile, invoiceXml, new UTF8Encoding(false));
                         i++;
                     }
                     else

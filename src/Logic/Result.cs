@@ -66,23 +66,23 @@ namespace PrilaRen.Drivers.Logic
 
         public string OutputResult()
         {
-            string str = null;
+            string output = null;
 
             if (Success)
             {
-                str = StatusOK;
+                output = StatusOK;
             }
             else
             {
-                str = StatusError + Environment.NewLine;
+                output = StatusError + Environment.NewLine;
 
                 foreach (var item in Messages)
                 {
-                    str += item + Environment.NewLine;
+                    output += item + Environment.NewLine;
                 }
             }
 
-            return str;
+            return output;
         }
     }
 }
