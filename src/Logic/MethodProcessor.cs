@@ -1,7 +1,6 @@
 using PrilaRen.Drivers.Abstract;
 using PrilaRen.Drivers.Helpers;
 using PrilaRen.Drivers.Entities;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -137,11 +136,7 @@ namespace PrilaRen.Drivers.Logic
             if (xml == null)
                 throw new ArgumentNullException("Version not found!");
 
-            var schemaType = xml.GetSchema();
-
-            var schemaValidation = ValidateXML(schemaType);
-
-            Result = schemaValidation;
+            Result = ValidateXML(xml.GetSchema());
 
             if (Result == null)
                 throw new Exception("Result is null!");
@@ -520,13 +515,9 @@ namespace PrilaRen.Drivers.Logic
                 }
             }
 
-            DirectoryInfo di = new DirectoryInfo(tempDir);
-            foreach (var file in di.GetFiles())
+            foreach (var file in new DirectoryInfo(tempDir).GetFiles())
             {
-                var str = file.FullName;
-                var destStr = Path.Combine(transformDir, Path.GetFileName(str));
-
-                new XmlTransformer().Transform(str, destStr, args.XmlFormat);
+                new XmlTransformer().Transform(file.FullName, Path.Combine(transformDir, file.Name), args.XmlFormat);
             }
 
             return true;
@@ -628,31 +619,18 @@ namespace PrilaRen.Drivers.Logic
 
             if (!string.IsNullOrEmpty(xmlFileLoc))
             {
-                var invoiceXml = File.ReadAllText(xmlFileLoc);
-                entity.File = invoiceXml;
+                entity.File = File.ReadAllText(xmlFileLoc);
             }
 
-            string strInput = entity.Serialize();
-            byte[] bytes = Encoding.UTF8.GetBytes(strInput);
-
-            return bytes;
+            return Encoding.UTF8.GetBytes(entity.Serialize());
         }
 
         /// <summary>
         /// Posts the arguments to the auth endpoint and throws with the server message unless the
-        /// status is "ok" in any case; the serialized credentials string is not what is sent.
+        /// status is "ok" in any case.
         /// </summary>
         private void CheckAuth()
         {
-            var credentials = new JsonEntity()
-            {
-                Id = args.Id,
-                Pass = args.Pass,
-                Oib = args.Oib
-            };
-
-            var cred = JsonConvert.SerializeObject(credentials);
-
             var url = server + "exchange/auth";
 
             var authResult = SendRequest(url, ResultType.none);
