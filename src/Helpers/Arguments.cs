@@ -155,9 +155,7 @@ namespace PrilaRen.Drivers.Helpers
             entity.Type = Type;
             entity.Query = Query;
 
-            // Non-short-circuit "&" means FileName is read even when readFile is false; the file
-            // is read only when both hold.
-            if (!string.IsNullOrEmpty(FileName) & readFile)
+            if (!string.IsNullOrEmpty(FileName) && readFile)
             {
                 entity.File = File.ReadAllText(FileName, Encoding.UTF8);
             }
