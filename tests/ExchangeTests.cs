@@ -46,7 +46,7 @@ namespace PrilaRen.Drivers.Tests
 
     public class ExchangeTests : IClassFixture<ExchangeServiceFixture>
     {
-        private const string Range = "2000-01-01T00:00:00";
+        private const string Since = "2000-01-01T00:00:00";
         private static readonly string Until = DateTime.Now.AddDays(1).ToString("yyyy-MM-ddTHH:mm:ss");
         private readonly string alfa = Driver.NewFolder();
         private readonly string beta = Driver.NewFolder();
@@ -82,7 +82,7 @@ namespace PrilaRen.Drivers.Tests
             Assert.Equal(new[] { "000001.xml", "000002.xml" }, Transformed());
             Assert.All(Transformed(), f => Assert.Contains("<PayableAmount>125.00</PayableAmount>", Read(beta, "transformed\\/" + f)));
 
-            Assert.Equal("ok", Driver.RunAs("beta", beta, "-method", "receive", "-container", "inbox", "-startdate", Range, "-enddate", Until, "-softwareid", "S1").Trim());
+            Assert.Equal("ok", Driver.RunAs("beta", beta, "-method", "receive", "-container", "inbox", "-startdate", Since, "-enddate", Until, "-softwareid", "S1").Trim());
             Assert.All(ids, id => Assert.Contains("<ElectronicId>" + id + "</ElectronicId>", Read(beta, "invoicearray.xml")));
 
             // The next run leaves only its own invoice, split and converted.
@@ -103,7 +103,7 @@ namespace PrilaRen.Drivers.Tests
 
             Assert.Equal("ok", Driver.RunAs("alfa", alfa, "-method", "getstatusbyid", "-paramid", id).Trim());
             Assert.Contains("<ElectronicId>" + id + "</ElectronicId><Number>7-1-1</Number><Status>Received</Status>", Read(alfa, "data.xml"));
-            Assert.Equal("ok", Driver.RunAs("alfa", alfa, "-method", "getstatus", "-startdate", Range, "-enddate", Until).Trim());
+            Assert.Equal("ok", Driver.RunAs("alfa", alfa, "-method", "getstatus", "-startdate", Since, "-enddate", Until).Trim());
             Assert.Contains("<ElectronicId>" + id + "</ElectronicId><Number>7-1-1</Number><Status>Received</Status>", Read(alfa, "data.xml"));
 
             Assert.Equal("ok", Driver.RunAs("alfa", alfa, "-method", "resend", "-paramid", id).Trim());
